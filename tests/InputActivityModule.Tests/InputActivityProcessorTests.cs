@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 using Evritra.Modern.Plugins.BelreNia.DMCore;
 using Evritra.Modern.Plugins.BelreNia.Modules.InputActivityModule;
@@ -8,10 +9,12 @@ using Xunit;
 namespace InputActivityModule.Tests
 {
     /// <summary>
-    /// One class, since the tests share the module's data folder.
+    /// One class, since the tests share the module's data folder, last_input and the settings file.
     /// </summary>
     public sealed class InputActivityProcessorTests : IDisposable
     {
+        private const string LastInputFile = "last_input";
+        private readonly string settingsFile = Path.Combine(AppContext.BaseDirectory, "DeviceMetricsConfiguration.xml");
         private readonly string dataHome = Directory.CreateTempSubdirectory().FullName;
         private readonly string intermediateFile;
         private readonly string processingFile;
@@ -28,6 +31,43 @@ namespace InputActivityModule.Tests
         public void Dispose()
         {
             Directory.Delete(dataHome, true);
+            File.Delete(LastInputFile);
+            File.Delete(settingsFile);
+        }
+
+        [Fact]
+        public void RecordWritesTodaysSlotAfterRecentInput()
+        {
+            File.WriteAllText(LastInputFile, string.Empty);
+            string before = LineForNow();
+
+            Collect();
+
+            Assert.Contains(Assert.Single(File.ReadAllLines(intermediateFile)), new[] { before, LineForNow() });
+        }
+
+        [Fact]
+        public void RecordKeepsToTheSetCollectInterval()
+        {
+            File.WriteAllText(settingsFile, "<DeviceMetricsConfiguration><CustomSetting Name=\"ReportInputActivityMetrics\""
+                + " CXPCollectFrequency=\"5 minutes\" /></DeviceMetricsConfiguration>");
+            File.WriteAllText(LastInputFile, string.Empty);
+            File.SetLastWriteTime(LastInputFile, DateTime.Now.AddMinutes(-7));
+
+            Collect();
+            Assert.False(File.Exists(intermediateFile));
+
+            File.SetLastWriteTime(LastInputFile, DateTime.Now.AddMinutes(-2));
+            Collect();
+            Assert.Contains(",5 minutes,", Assert.Single(File.ReadAllLines(intermediateFile)));
+        }
+
+        [Fact]
+        public void RecordWithoutInputWritesNothing()
+        {
+            Collect();
+
+            Assert.False(File.Exists(intermediateFile));
         }
 
         [Fact]
@@ -61,6 +101,28 @@ namespace InputActivityModule.Tests
 
             Assert.False(processor.GetDeviceMetricsData(ref data));
             Assert.Empty(data.Events);
+        }
+
+        /// <summary>
+        /// LogActivityData doesn't wait for its check, so this waits until the check sets a new
+        /// LastCollectDate; a check that throws never does.
+        /// </summary>
+        private void Collect()
+        {
+            DateTime? previous = processor.LastCollectDate;
+            processor.LogActivityData();
+            for (int wait = 0; wait < 100 && processor.LastCollectDate == previous; wait++)
+            {
+                Thread.Sleep(50);
+            }
+
+            Assert.NotEqual(previous, processor.LastCollectDate);
+        }
+
+        private static string LineForNow()
+        {
+            DateTime now = DateTime.Now;
+            return string.Format("{0:yyyy-MM-dd},10 minutes,{1}", now, now.Hour * 6 + now.Minute / 10);
         }
 
         private static void AssertEvent(DeviceMetricsEvent evt, string date, string threshold, string activeMins)
