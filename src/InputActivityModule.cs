@@ -120,8 +120,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InputActivityModule
                             data.Add(InputActivityConstants.EventItemTimeStamp, item.TimeStamp);
                             data.Add(InputActivityConstants.EventItemThreshold, item.Threshold);
 
-                            string timePin = GetActiveMinsFormat(item.ActiveMins);
-                            data.Add(InputActivityConstants.EventItemAcMins, timePin);
+                            data.Add(InputActivityConstants.EventItemAcMins, GetActiveMinsFormat(item.ActiveMins));
 
                             DeviceMetricsEvent evt = new DeviceMetricsEvent(InputActivityConstants.Category
                                 , InputActivityConstants.Subcategory, InputActivityConstants.InputEventName, data);
@@ -355,9 +354,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InputActivityModule
             int min = dateTime.Minute;
             // Splits the local day into 144 ten-minute slots numbered 0 to 143, whatever the check
             // interval is; for example 14:35 gives 14 * 6 + 3 = 87.
-            int timePin = hour * 6 + min / 10;
-
-            return timePin;
+            return hour * 6 + min / 10;
         }
     }
 }
